@@ -242,8 +242,8 @@ public sealed class CalibrationCsvParser
         // Dimension 1 was sized from RowCount (the CxP axis) and dimension 2 from ColCount (the
         // CxY axis), so each DATA row carries ColCount values. For example, with RowCount 4 and
         // ColCount 6, each slice takes 4 DATA rows of 7 fields.
-        var cxyCount = destination.GetLength(1);
-        var cxpCount = destination.GetLength(2);
+        var cxpCount = destination.GetLength(1);
+        var cxyCount = destination.GetLength(2);
         for (var sliceIndex = 0; sliceIndex < expectedXAxis.Length; sliceIndex++)
         {
             if (cursor >= rows.Count) throw new InvalidDataException($"Missing SLICE_X record for group {expectedGroupName}.");
@@ -255,13 +255,13 @@ public sealed class CalibrationCsvParser
             // 1e-9.
             if (Math.Abs(xValue - expectedXAxis[sliceIndex]) > 1e-9) throw new InvalidDataException($"Line {sliceRow.LineNumber}: SLICE_X value {xValue} does not match {expectedXAxis[sliceIndex]}.");
 
-            for (var rowIndex = 0; rowIndex < cxyCount; rowIndex++)
+            for (var rowIndex = 0; rowIndex < cxpCount; rowIndex++)
             {
                 if (cursor >= rows.Count) throw new InvalidDataException($"Missing DATA row for group {expectedGroupName}, slice {xValue}.");
                 var dataRow = rows[cursor++];
                 if (dataRow.Fields.Length == 0 || dataRow.Fields[0] != "DATA") throw new InvalidDataException($"Line {dataRow.LineNumber}: Expected DATA row for group {expectedGroupName}, slice {xValue}.");
-                if (dataRow.Fields.Length != cxpCount + 1) throw new InvalidDataException($"Line {dataRow.LineNumber}: DATA row must contain {cxpCount} values.");
-                for (var colIndex = 0; colIndex < cxpCount; colIndex++)
+                if (dataRow.Fields.Length != cxyCount + 1) throw new InvalidDataException($"Line {dataRow.LineNumber}: DATA row must contain {cxyCount} values.");
+                for (var colIndex = 0; colIndex < cxyCount; colIndex++)
                     destination[sliceIndex, rowIndex, colIndex] = ParseDataDouble(dataRow.Fields[colIndex + 1], dataRow.LineNumber);
             }
         }
@@ -269,22 +269,22 @@ public sealed class CalibrationCsvParser
 
     private static bool[,,] BuildAndValidateMask(double[,,] cpx, double[,,] yaw, double[,,] pitch)
     {
-        var xCount = cpx.GetLength(0); var cxyCount = cpx.GetLength(1); var cxpCount = cpx.GetLength(2);
-        var mask = new bool[xCount, cxyCount, cxpCount];
+        var xCount = cpx.GetLength(0); var cxpCount = cpx.GetLength(1); var cxyCount = cpx.GetLength(2);
+        var mask = new bool[xCount, cxpCount, cxyCount];
         for (var xIndex = 0; xIndex < xCount; xIndex++)
-        for (var cxyIndex = 0; cxyIndex < cxyCount; cxyIndex++)
         for (var cxpIndex = 0; cxpIndex < cxpCount; cxpIndex++)
+        for (var cxyIndex = 0; cxyIndex < cxyCount; cxyIndex++)
         {
             // DATA cells may be NaN (see ParseDataDouble) and nothing else non-finite, so a
             // non-NaN cell is a finite value. A point counts as valid only if all three groups
             // hold a value there. A gap in one group but not the others is rejected rather than
             // masked.
-            var cpxValid = !double.IsNaN(cpx[xIndex, cxyIndex, cxpIndex]);
-            var yawValid = !double.IsNaN(yaw[xIndex, cxyIndex, cxpIndex]);
-            var pitchValid = !double.IsNaN(pitch[xIndex, cxyIndex, cxpIndex]);
+            var cpxValid = !double.IsNaN(cpx[xIndex, cxpIndex, cxyIndex]);
+            var yawValid = !double.IsNaN(yaw[xIndex, cxpIndex, cxyIndex]);
+            var pitchValid = !double.IsNaN(pitch[xIndex, cxpIndex, cxyIndex]);
             if (cpxValid != yawValid || cpxValid != pitchValid)
-                throw new InvalidDataException($"Calibration CSV has inconsistent NaN masks at slice {xIndex}, row {cxyIndex}, col {cxpIndex}.");
-            mask[xIndex, cxyIndex, cxpIndex] = cpxValid;
+                throw new InvalidDataException($"Calibration CSV has inconsistent NaN masks at slice {xIndex}, row {cxpIndex}, col {cxyIndex}.");
+            mask[xIndex, cxpIndex, cxyIndex] = cpxValid;
         }
         return mask;
     }
